@@ -47,7 +47,7 @@ namespace WindowsServiceCS
                     return; // Nếu đã chạy, không cho chạy lại
                 }
             }
-            catch (InvalidOperationException)
+            catch (Exception ex) when (ex is InvalidOperationException || ex is NotImplementedException)
             {
                 // Nếu service không tồn tại, tiếp tục bình thường
             }
@@ -329,7 +329,7 @@ namespace WindowsServiceCS
                                             {
                                                 Id = newId,
                                                 SourcePath = item.PathPDF,
-                                                DestinationPath = item.PathPDF,
+                                                DestinationPath = item.Path_MauChu_PDF,
                                                 FileName = "",
                                                 FileSize = 0,
                                                 CopyStatus = "ERROR",
