@@ -41,14 +41,15 @@ class Session(TcpClient client, SqliteConnection db)
         {
             try
             {
-                for (var message = Receive(out byte type); ; message = Receive(out type))
+                while (true)
                 {
+                    var message = Receive(out byte type);
                     if (type == 0x12) // PRELOGIN: VERSION 15.0, ENCRYPTION 0x02 (không hỗ trợ)
                         w.Write(new byte[] { 0, 0, 11, 0, 6, 1, 0, 17, 0, 1, 0xFF, 15, 0, 0x07, 0xD0, 0, 0, 2 });
                     else if (type == 0x10)
                         Login(message);
-                    else if (type == 0x01) // SQL batch
-                        Execute(Encoding.Unicode.GetString(message, BitConverter.ToInt32(message), message.Length - BitConverter.ToInt32(message)), [], false);
+                    else if (type == 0x01) // SQL batch, sau ALL_HEADERS
+                        Execute(Encoding.Unicode.GetString(message[BitConverter.ToInt32(message)..]), [], false);
                     else if (type == 0x03)
                         Rpc(new Reader(message));
                     else
