@@ -158,29 +158,34 @@ class Session(TcpClient client, SqliteConnection db)
     // COLMETADATA rồi ROW, kiểu lấy từ kiểu khai báo của cột (hoặc từ giá trị, với biểu thức như COUNT(*))
     void Results(string sql, SqliteDataReader reader, List<object[]> rows)
     {
-        var columns = new (string Type, int[] Size)[reader.FieldCount];
+        var columns = new (byte Type, int Length, int[] Size)[reader.FieldCount];
         raw.sqlite3_prepare_v2(db.Handle, sql, out sqlite3_stmt stmt, out _);
         using (stmt)
             for (int i = 0; i < columns.Length; i++)
             {
-                string declared = raw.sqlite3_column_decltype(stmt, i).utf8_to_string()
-                    ?? (rows.Select(row => row[i]).FirstOrDefault(v => v is not DBNull) is long ? "BIGINT" : "NVARCHAR");
-                columns[i] = (declared.ToUpperInvariant(), Regex.Matches(declared, @"\d+").Select(m => int.Parse(m.Value)).ToArray());
+                string declared = (raw.sqlite3_column_decltype(stmt, i).utf8_to_string()
+                    ?? (rows.Select(row => row[i]).FirstOrDefault(v => v is not DBNull) is long ? "BIGINT" : "NVARCHAR")).ToUpperInvariant();
+                int[] size = Regex.Matches(declared, @"\d+").Select(m => int.Parse(m.Value)).ToArray();
+                var (type, length) = declared.StartsWith("UNIQUEIDENTIFIER") ? (0x24, 16)
+                    : declared.StartsWith("BIT") ? (0x68, 1)
+                    : declared.StartsWith("DATETIME") ? (0x6F, 8)
+                    : declared.StartsWith("DECIMAL") ? (0x6A, 17)
+                    : declared == "INT" ? (0x26, 4)
+                    : declared.Contains("INT") ? (0x26, 8)
+                    : (0xE7, size.Length > 0 ? size[0] * 2 : 8000);
+                columns[i] = ((byte)type, length, size);
             }
         w.Write((byte)0x81);
         w.Write((ushort)columns.Length);
         for (int i = 0; i < columns.Length; i++)
         {
+            var (type, length, size) = columns[i];
             w.Write(0);
             w.Write((ushort)0x0001);
-            var (type, size) = columns[i];
-            if (type.StartsWith("UNIQUEIDENTIFIER")) w.Write(new byte[] { 0x24, 16 });
-            else if (type.StartsWith("BIT")) w.Write(new byte[] { 0x68, 1 });
-            else if (type.StartsWith("DATETIME")) w.Write(new byte[] { 0x6F, 8 });
-            else if (type.StartsWith("DECIMAL")) w.Write(new byte[] { 0x6A, 17, (byte)size[0], (byte)size[1] });
-            else if (type == "INT") w.Write(new byte[] { 0x26, 4 });
-            else if (type.Contains("INT")) w.Write(new byte[] { 0x26, 8 });
-            else { w.Write((byte)0xE7); w.Write((ushort)(size.Length > 0 ? size[0] * 2 : 8000)); w.Write(Collation); }
+            w.Write(type);
+            if (type == 0xE7) { w.Write((ushort)length); w.Write(Collation); }
+            else w.Write((byte)length);
+            if (type == 0x6A) { w.Write((byte)size[0]); w.Write((byte)size[1]); }
             BVarChar(w, reader.GetName(i));
         }
         foreach (var row in rows)
@@ -188,36 +193,38 @@ class Session(TcpClient client, SqliteConnection db)
             w.Write((byte)0xD1);
             for (int i = 0; i < columns.Length; i++)
             {
-                var (type, size) = columns[i];
+                var (type, length, size) = columns[i];
                 object v = row[i];
-                bool isNull = v is DBNull;
-                if (type.StartsWith("UNIQUEIDENTIFIER")) { w.Write((byte)(isNull ? 0 : 16)); if (!isNull) w.Write(Guid.Parse((string)v).ToByteArray()); }
-                else if (type.StartsWith("BIT")) { w.Write((byte)(isNull ? 0 : 1)); if (!isNull) w.Write(Convert.ToBoolean(v)); }
-                else if (type.StartsWith("DATETIME"))
+                if (type == 0xE7)
                 {
-                    w.Write((byte)(isNull ? 0 : 8));
-                    if (isNull) continue;
+                    string text = v is DBNull ? null : Convert.ToString(v);
+                    w.Write((ushort)(text == null ? 0xFFFF : text.Length * 2));
+                    w.Write((text ?? "").ToCharArray());
+                    continue;
+                }
+                w.Write((byte)(v is DBNull ? 0 : length));
+                if (v is DBNull)
+                    continue;
+                if (type == 0x24)
+                    w.Write(Guid.Parse((string)v).ToByteArray());
+                else if (type == 0x68)
+                    w.Write(Convert.ToBoolean(v));
+                else if (type == 0x26)
+                    w.Write(BitConverter.GetBytes(Convert.ToInt64(v)), 0, length);
+                else if (type == 0x6F)
+                {
                     var time = DateTime.Parse((string)v);
                     w.Write((time.Date - new DateTime(1900, 1, 1)).Days);
                     w.Write((uint)Math.Round(time.TimeOfDay.TotalMilliseconds * 0.3));
                 }
-                else if (type.StartsWith("DECIMAL"))
+                else
                 {
-                    w.Write((byte)(isNull ? 0 : 17));
-                    if (isNull) continue;
                     decimal d = Convert.ToDecimal(v);
                     var mantissa = new byte[16];
                     new BigInteger(Math.Round(Math.Abs(d) * (decimal)Math.Pow(10, size[1]))).TryWriteBytes(mantissa, out _);
                     w.Write((byte)(d < 0 ? 0 : 1));
                     w.Write(mantissa);
                 }
-                else if (type.Contains("INT"))
-                {
-                    int length = type == "INT" ? 4 : 8;
-                    w.Write((byte)(isNull ? 0 : length));
-                    if (!isNull) w.Write(BitConverter.GetBytes(Convert.ToInt64(v)), 0, length);
-                }
-                else { w.Write((ushort)(isNull ? 0xFFFF : Convert.ToString(v).Length * 2)); if (!isNull) w.Write(Convert.ToString(v).ToCharArray()); }
             }
         }
     }
