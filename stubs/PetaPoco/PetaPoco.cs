@@ -74,11 +74,12 @@ namespace PetaPoco
 
         public object Insert(string tableName, string primaryKeyName, bool autoIncrement, object poco)
         {
-            var columns = Columns(poco.GetType()).Where(c => !autoIncrement || !IsName(c.Key, primaryKeyName)).ToList();
+            var all = Columns(poco.GetType());
+            var columns = all.Where(c => !autoIncrement || !IsName(c.Key, primaryKeyName)).ToList();
             string sql = string.Format("INSERT INTO [{0}] ({1}) VALUES ({2})", tableName,
                 string.Join(", ", columns.Select(c => "[" + c.Key + "]")), string.Join(", ", columns.Select((c, i) => "@" + i)));
             Execute(sql, columns.Select(c => c.Value.GetValue(poco)).ToArray());
-            return Columns(poco.GetType())[primaryKeyName].GetValue(poco);
+            return all[primaryKeyName].GetValue(poco);
         }
 
         public int Update(string tableName, string primaryKeyName, object poco)
