@@ -145,10 +145,13 @@ public class SyncTests : IClassFixture<SqlServerFixture>
     public void TifSync_CopiesThePartAfterTheTifFolder_AndSetsText1()
     {
         Guid id = AddRow("PathTIFF, Path_MauChu_TIFF, DongBoLapTucTIFF", Scan("tif\\lot3"), _root + "/master", true);
+        // Không có "FOLDERIN\tif\" trong đường dẫn: chép thẳng vào thư mục đích, không vào thư mục làm việc
+        AddRow("PathTIFF, Path_MauChu_TIFF, DongBoLapTucTIFF", Scan("tiff"), _root + "/master2", true);
 
         Sync("ProcessSyncTifAsync");
 
         AssertCopied(_root + "/master/lot3");
+        AssertCopied(_root + "/master2");
         Assert.Equal("1", FlagsOf(id).Text1);
     }
 
@@ -187,6 +190,7 @@ public class SyncTests : IClassFixture<SqlServerFixture>
         ((CancellationTokenSource)Field(service, "_cts")).Cancel();
         Until(() => ((Task)Field(service, "_workerTask")).IsCompleted);
 
+        Assert.Equal(TaskStatus.RanToCompletion, ((Task)Field(service, "_workerTask")).Status);
         Assert.Equal(1m, FlagsOf(id).Value1);
         AssertCopied(_root + "/master/bg");
     }
@@ -195,13 +199,18 @@ public class SyncTests : IClassFixture<SqlServerFixture>
     public void Sync_TakesOnlyRowsOfThisMachineWhoseHourHasCome()
     {
         Guid due = AddRow("PathPDFChinhLy, Path_MauChu_PDF_ChinhLy, DongBoTheoLichPDF_ChinhLy, GioDongBoPDF_ChinhLy", Scan("due"), _root + "/master", true, "00:00");
-        Guid later = AddRow("PathPDFChinhLy, Path_MauChu_PDF_ChinhLy, DongBoTheoLichPDF_ChinhLy, GioDongBoPDF_ChinhLy", Scan("later"), _root + "/master", true, "23:59:59");
+        Guid later = AddRow("PathPDFChinhLy, Path_MauChu_PDF_ChinhLy, DongBoTheoLichPDF_ChinhLy, GioDongBoPDF_ChinhLy, DongBoTheoLichPDF, GioDongBoPDF, DongBoTheoLichTIFF, GioDongBoTIFF",
+            Scan("later"), _root + "/master", true, "23:59:59", true, "23:59:59", true, "23:59:59");
         Guid other = Guid.NewGuid();
         _db.Execute("INSERT INTO LogsScan (ID, HardwareID, PathPDFChinhLy, Path_MauChu_PDF_ChinhLy, DongBoLapTucPDF_ChinhLy) VALUES (@0, @1, @2, @3, @4)",
             other, "AABBCCDDEEFF", Scan("other"), _root + "/master", true);
 
-        Sync("ProcessSyncPdfChinhLyAsync");
+        Assert.True(Sync("ProcessSyncPdfChinhLyAsync"));
+        Sync("ProcessSyncPdfAsync");
+        Sync("ProcessSyncTifAsync");
 
+        // Chỉ còn hàng chưa tới giờ: không báo còn việc, để vòng lặp không quay mãi
+        Assert.All(new[] { "ProcessSyncPdfAsync", "ProcessSyncPdfChinhLyAsync", "ProcessSyncTifAsync" }, method => Assert.False(Sync(method)));
         AssertCopied(_root + "/master/due");
         Assert.Equal(1m, FlagsOf(due).Value2);
         Assert.Null(FlagsOf(later).Value2);

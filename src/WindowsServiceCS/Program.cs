@@ -15,7 +15,7 @@ namespace WindowsServiceCS
 {
     static class Program
     {
-        private static async void Main(string[] args)
+        private static async Task Main(string[] args)
         {
             // Lấy mac address
             string cpuId = Program.GetMacAddressID();
@@ -715,7 +715,8 @@ namespace WindowsServiceCS
             if (index == -1)
             {
                 Console.WriteLine("Không tìm thấy thư mục gốc FOLDERIN trong đường dẫn.");
-                return "";
+                Directory.CreateDirectory(targetRoot);
+                return targetRoot; // Nếu không tìm thấy thì chép thẳng vào targetRoot
             }
 
             // Cắt phần từ FOLDERIN trở đi

@@ -127,12 +127,12 @@ namespace WindowsServiceCS
                                 break;
                         }
                         while (true);
-                        await Task.Delay(TimeSpan.FromMinutes(1), token);
+                        await Task.WhenAny(Task.Delay(TimeSpan.FromMinutes(1), token)); // huỷ chỉ kết thúc việc chờ, không ném lỗi
                     }
                     catch (Exception ex)
                     {
                         WriteToFile($"RalroDex OnProcess Error {ex?.ToString()}");
-                        await Task.Delay(5000, token);
+                        await Task.WhenAny(Task.Delay(5000, token));
                     }
                 }
             });
@@ -274,12 +274,12 @@ namespace WindowsServiceCS
                             break;
                     }
                     while (true);
-                    await Task.Delay(TimeSpan.FromMinutes(1), token);
+                    await Task.WhenAny(Task.Delay(TimeSpan.FromMinutes(1), token)); // huỷ chỉ kết thúc việc chờ, không ném lỗi
                 }
                 catch (Exception ex)
                 {
                     WriteToFile("RalroDex OnProcess Error " + ex.ToString());
-                    await Task.Delay(5000, token);
+                    await Task.WhenAny(Task.Delay(5000, token));
                 }
             }
 
@@ -299,6 +299,7 @@ namespace WindowsServiceCS
                 var baseFolder = @"FOLDERIN\";
                 if (logScans != null && logScans.Count > 0)
                     Service.WriteToFile("Bắt đầu đồng bộ PDF  " + cpuId + "  số folder : (" + logScans.Count + ")");
+                bool synced = false; // true khi có hàng được đánh dấu: hàng chưa tới giờ không làm vòng lặp quay mãi
                 foreach (var item in logScans)
                 {
                     try
@@ -351,6 +352,7 @@ namespace WindowsServiceCS
                                         // Cập nhật trạng thái hoặc log việc đồng bộ PDF
                                         string sqlUpdate = "update LogsScan set Value1 = 1 where ID = @0";
                                         db.Execute(sqlUpdate, item.ID.ToString());
+                                        synced = true;
                                     }
                                     catch (Exception ex)
                                     {
@@ -404,6 +406,7 @@ namespace WindowsServiceCS
                                     // Cập nhật trạng thái hoặc log việc đồng bộ PDF
                                     string sqlUpdate = "update LogsScan set Value1 = 1 where ID = @0";
                                     db.Execute(sqlUpdate, item.ID.ToString());
+                                    synced = true;
                                 }
                                 catch (Exception ex)
                                 {
@@ -420,7 +423,7 @@ namespace WindowsServiceCS
                         Service.WriteToFile(mes);
                     }
                 }
-                return Task.FromResult(true);
+                return Task.FromResult(synced);
             }
             catch (Exception ex)
             {
@@ -444,6 +447,7 @@ namespace WindowsServiceCS
                 var targetPathC = @"FOLDERIN\";
                 if (logScansPDFChinhLy != null && logScansPDFChinhLy.Count > 0)
                     Service.WriteToFile("Bắt đầu đồng bộ PDF chỉnh lý  " + cpuId + "  số folder : (" + logScansPDFChinhLy.Count + ")");
+                bool synced = false; // true khi có hàng được đánh dấu: hàng chưa tới giờ không làm vòng lặp quay mãi
                 foreach (var item in logScansPDFChinhLy)
                 {
                     try
@@ -497,6 +501,7 @@ namespace WindowsServiceCS
                                         // Cập nhật trạng thái hoặc log việc đồng bộ PDF
                                         string sqlUpdate = "update LogsScan set Value2 = 1 where ID = @0";
                                         db.Execute(sqlUpdate, item.ID.ToString());
+                                        synced = true;
                                     }
                                     catch (Exception ex)
                                     {
@@ -549,6 +554,7 @@ namespace WindowsServiceCS
                                     // Cập nhật trạng thái hoặc log việc đồng bộ PDF
                                     string sqlUpdate = "update LogsScan set Value2 = 1 where ID = @0";
                                     db.Execute(sqlUpdate, item.ID.ToString());
+                                    synced = true;
                                 }
                                 catch (Exception ex)
                                 {
@@ -565,7 +571,7 @@ namespace WindowsServiceCS
                         Service.WriteToFile(mes);
                     }
                 }
-                return Task.FromResult(true);
+                return Task.FromResult(synced);
             }
             catch (Exception ex)
             {
@@ -590,6 +596,7 @@ namespace WindowsServiceCS
 
                 if (logScans != null && logScans.Count > 0)
                     Service.WriteToFile("Bắt đầu đồng bộ PDF ngay lập tức  " + cpuId + " số  folder : (" + logScans.Count + ")");
+                bool synced = false; // true khi có hàng được đánh dấu: hàng chưa tới giờ không làm vòng lặp quay mãi
                 foreach (var item in logScans)
                 {
                     try
@@ -644,6 +651,7 @@ namespace WindowsServiceCS
                                         // Cập nhật trạng thái hoặc log việc đồng bộ TIFF
                                         string sqlUpdate = "update LogsScan set Text1 = '1' where ID = @0";
                                         db.Execute(sqlUpdate, item.ID.ToString());
+                                        synced = true;
                                     }
                                     catch (Exception ex)
                                     {
@@ -692,6 +700,7 @@ namespace WindowsServiceCS
                                     // Cập nhật trạng thái hoặc log việc đồng bộ TIFF
                                     string sqlUpdate = "update LogsScan set Text1 = '1' where ID = @0";
                                     db.Execute(sqlUpdate, item.ID.ToString());
+                                    synced = true;
                                 }
                                 catch (Exception ex)
                                 {
@@ -709,7 +718,7 @@ namespace WindowsServiceCS
                         Service.WriteToFile(mes);
                     }
                 }
-                return Task.FromResult(true);
+                return Task.FromResult(synced);
             }
             catch (Exception ex)
             {
@@ -749,7 +758,8 @@ namespace WindowsServiceCS
             if (idx == -1)
             {
                 Console.WriteLine("Không tìm thấy thư mục gốc FOLDERIN trong đường dẫn.");
-                return ""; // Nếu không tìm thấy thì trả lại @""
+                Directory.CreateDirectory(targetRoot);
+                return targetRoot; // Nếu không tìm thấy thì chép thẳng vào targetRoot
             }
             string relative = logPDFpath.Substring(idx + baseFolder.Length);
             string target = Path.Combine(targetRoot, relative);
