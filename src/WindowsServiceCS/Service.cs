@@ -219,7 +219,7 @@ namespace WindowsServiceCS
 
                 TimeSpan timeSpan = scheduledTime.Subtract(DateTime.Now);
                 // Tính thời gian còn lại đến lần chạy tiếp theo
-                this.Schedular.Change(Convert.ToInt32(timeSpan.TotalMilliseconds), -1);
+                this.Schedular.Change(Convert.ToInt32(timeSpan.TotalMilliseconds), Timeout.Infinite);
             }
             catch (Exception ex)
             {
