@@ -444,7 +444,7 @@ namespace WindowsServiceCS
 
             try
             {
-                var targetPathC = @"FOLDERIN\";
+                var baseFolder = @"FOLDERIN\";
                 if (logScansPDFChinhLy != null && logScansPDFChinhLy.Count > 0)
                     Service.WriteToFile("Bắt đầu đồng bộ PDF chỉnh lý  " + cpuId + "  số folder : (" + logScansPDFChinhLy.Count + ")");
                 bool synced = false; // true khi có hàng được đánh dấu: hàng chưa tới giờ không làm vòng lặp quay mãi
@@ -467,8 +467,8 @@ namespace WindowsServiceCS
                                     {
                                         if (Directory.Exists(logPDFpath))
                                         {
-                                            string targetPath = Service.GetFolderin(item.PathPDFChinhLy, item.Path_MauChu_PDF_ChinhLy, targetPathC);
-                                            Service.WriteToFile("Đang coppy thư mục: logPDFpath " + logPDFpath + ", FULL PATH " + targetPath + " baseFolder " + targetPathC);
+                                            string targetPath = Service.GetFolderin(item.PathPDFChinhLy, item.Path_MauChu_PDF_ChinhLy, baseFolder);
+                                            Service.WriteToFile("Đang coppy thư mục: logPDFpath " + logPDFpath + ", FULL PATH " + targetPath + " baseFolder " + baseFolder);
                                             ProcessDirectory(logPDFpath, targetPath, db, isDelete: item.XoaDuLieuTrenLocalPDF_ChinhLy, cpuId: cpuId);
                                         }
                                         else
@@ -520,8 +520,8 @@ namespace WindowsServiceCS
                                     Service.WriteToFile("Bắt đầu đồng bộ PDF ngay lập tức " + cpuId + "  folder : (" + item.PathPDFChinhLy + ") to " + item.Path_MauChu_PDF_ChinhLy);
                                     if (Directory.Exists(logPDFpath))
                                     {
-                                        string targetPath = Service.GetFolderin(item.PathPDFChinhLy, item.Path_MauChu_PDF_ChinhLy, targetPathC);
-                                        Service.WriteToFile("Đang coppy thư mục: logPDFpath " + logPDFpath + ", FULL PATH " + targetPath + "  baseFolder " + targetPathC);
+                                        string targetPath = Service.GetFolderin(item.PathPDFChinhLy, item.Path_MauChu_PDF_ChinhLy, baseFolder);
+                                        Service.WriteToFile("Đang coppy thư mục: logPDFpath " + logPDFpath + ", FULL PATH " + targetPath + "  baseFolder " + baseFolder);
                                         ProcessDirectory(logPDFpath, targetPath, db, isDelete: item.XoaDuLieuTrenLocalPDF_ChinhLy, cpuId: cpuId);
                                     }
                                     else
