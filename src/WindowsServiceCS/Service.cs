@@ -114,8 +114,8 @@ namespace WindowsServiceCS
 
                         do
                         {
-                            bool hasMorePdfChinhgly = await Service.ProcessSyncPdfChinhLyAsync(db, cpuId);
-                            if (!hasMorePdfChinhgly || token.IsCancellationRequested)
+                            bool hasMorePdfChinhly = await Service.ProcessSyncPdfChinhLyAsync(db, cpuId);
+                            if (!hasMorePdfChinhly || token.IsCancellationRequested)
                                 break;
                         }
                         while (true);
@@ -906,13 +906,13 @@ namespace WindowsServiceCS
             }
             catch (Exception ex)
             {
-                string mesagex = $"Lỗi coppy file {sourceFile}: {ex.Message}";
-                Console.WriteLine(mesagex);
-                Service.WriteToFile(mesagex);
+                string message = $"Lỗi coppy file {sourceFile}: {ex.Message}";
+                Console.WriteLine(message);
+                Service.WriteToFile(message);
                 // Đánh dấu thất bại và ghi lại lỗi
-                FileCoppyLog file_log = new FileCoppyLog() { Id = newId, SourcePath = sourceFile, CopyStatus = "ERROR", FileName = Path.GetFileName(sourceFile), ErrorMessage = mesagex, CopiedAt = DateTime.Now, HardwareID = cpuId };
+                FileCoppyLog file_log = new FileCoppyLog() { Id = newId, SourcePath = sourceFile, CopyStatus = "ERROR", FileName = Path.GetFileName(sourceFile), ErrorMessage = message, CopiedAt = DateTime.Now, HardwareID = cpuId };
                 db.Update("file_coppy_log", "id", file_log);
-                Service.WriteToFile("Lỗi khi coppy file: " + Path.GetFileName(sourceFile) + ",ex.message:" + mesagex);
+                Service.WriteToFile("Lỗi khi coppy file: " + Path.GetFileName(sourceFile) + ",ex.message:" + message);
             }
         }
         public static void WriteToFile(string text)
