@@ -81,7 +81,7 @@ namespace WindowsServiceCS
                     }
                     objMO.Dispose();
                 }
-                return sMAC.Replace(":", ""); ;
+                return sMAC.Replace(":", "");
             }
             catch (Exception ex)
             {
