@@ -98,7 +98,7 @@ namespace WindowsServiceCS
             Console.WriteLine("Đang chạy tool đồng bộ... Nhấn Enter để dừng.");
             Task runTask = Task.Run(async () =>
             {
-                // ---------- 1. Đồng bộ PDF + TIFF ----------
+                // ---------- Đồng bộ PDF + TIFF ----------
                 while (!token.IsCancellationRequested)
                 {
                     try
@@ -245,7 +245,7 @@ namespace WindowsServiceCS
             string cpuId = Service.GetMacAddressID();
             Database db = new Database(ConfigurationManager.AppSettings["SiteSqlServer"], "System.Data.SqlClient");
 
-            // ---------- 1. Đồng bộ PDF + TIFF ----------
+            // ---------- Đồng bộ PDF + TIFF ----------
             while (!token.IsCancellationRequested)
             {
                 try
